@@ -5,7 +5,6 @@ using Intersoft.CISSA.DataAccessLayer.Model.Query.Sql;
 using Intersoft.CISSA.DataAccessLayer.Model.Query;
 using System.Runtime.CompilerServices;
 using System.Configuration;
-using Intersoft.CISSA.DataAccessLayer.Model.Packaging;
 using System.Threading;
 
 namespace AsyncHandlerService
