@@ -259,7 +259,7 @@ namespace AsyncHandlerService
                 order["DateFrom"] = orderDatePaymentFromDate;
                 order["DateTo"] = maxAmountPaymentDate;
                 order["ExpiryDate"] = (maxAmountPaymentDate < orderDate
-                                           ? new DateTime(orderDate.Year,
+                                           ? new DateTime(firstFixPaymentDate.Year,
                                                           orderDate.Day < 20 ? orderDate.Month : orderDate.AddMonths(1).Month,
                                                           DateTime.DaysInMonth(orderDate.Year,
                                                                                orderDate.Day < 20 ? orderDate.Month : orderDate.AddMonths(1).Month))
@@ -275,7 +275,7 @@ namespace AsyncHandlerService
                 order["DateTo2"] = orderDatePaymentToDate;
                 order["DateTo"] = orderDatePaymentToDate;
                 order["ExpiryDate"] = (orderDatePaymentToDate < orderDate
-                                           ? new DateTime(orderDate.Year,
+                                           ? new DateTime(firstFixPaymentDate.Year,
                                                           orderDate.Day < 20 ? orderDate.Month : orderDate.AddMonths(1).Month,
                                                           DateTime.DaysInMonth(orderDate.Year,
                                                                                orderDate.Day < 20 ? orderDate.Month : orderDate.AddMonths(1).Month))
