@@ -24,17 +24,27 @@ namespace Intersoft.CISSA.DataAccessLayer.Model.Context
 
         public string StorePath { get; private set; }
 
-        // Reads the store, hands it to read, and writes it back when write is set; one caller at a time.
-        public T Use<T>(Func<XElement, T> read, bool write = false)
+        // Reads the store and hands it to read; one caller at a time, as for Change.
+        public T Use<T>(Func<XElement, T> read)
+        {
+            lock (Sync)
+                return read(Load());
+        }
+
+        // Reads the store, hands it to change, and writes it back; one caller at a time.
+        public void Change(Action<XElement> change)
         {
             lock (Sync)
             {
-                var store = System.IO.File.Exists(StorePath) ? XElement.Load(StorePath) : new XElement("Store");
-                var result = read(store);
-                if (write)
-                    store.Save(StorePath);
-                return result;
+                var store = Load();
+                change(store);
+                store.Save(StorePath);
             }
+        }
+
+        private XElement Load()
+        {
+            return System.IO.File.Exists(StorePath) ? XElement.Load(StorePath) : new XElement("Store");
         }
 
         public static object Parse(XElement attribute)
@@ -106,30 +116,28 @@ namespace Intersoft.CISSA.DataAccessLayer.Model.Documents
 
         public void Save(Doc doc)
         {
-            dataContext.Use(store =>
+            dataContext.Change(store =>
             {
                 var element = Find(store, doc.Id);
                 if (element == null)
                     store.Add(element = new XElement("Document", new XAttribute("Id", doc.Id), new XAttribute("DefId", doc.DefId)));
                 element.Elements("Attribute").Remove();
                 element.Add(doc.AttributeNames.Where(n => doc[n] != null).Select(n => Context.DataContext.Format(n, doc[n])));
-                return true;
-            }, true);
+            });
         }
 
         public void SetDocState(Doc doc, Guid stateTypeId)
         {
-            dataContext.Use(store => { Find(store, doc.Id).SetAttributeValue("State", stateTypeId); return true; }, true);
+            dataContext.Change(store => Find(store, doc.Id).SetAttributeValue("State", stateTypeId));
         }
 
         public void AddDocToList(Guid docId, Doc owner, string listName)
         {
-            dataContext.Use(store =>
+            dataContext.Change(store =>
             {
                 if (!InList(store, owner.Id, listName).Contains(docId))
                     store.Add(new XElement("ListItem", new XAttribute("Owner", owner.Id), new XAttribute("List", listName), new XAttribute("Doc", docId)));
-                return true;
-            }, true);
+            });
         }
 
         public static XElement Find(XElement store, Guid id)
