@@ -8,6 +8,7 @@ namespace AsyncHandlerService
     {
         public static List<Guid> Apps = new List<Guid>();
         static Dictionary<Guid, Intersoft.CISSA.DataAccessLayer.Model.Workflow.WorkflowContext> Contexts = new Dictionary<Guid, Intersoft.CISSA.DataAccessLayer.Model.Workflow.WorkflowContext>();
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static Intersoft.CISSA.DataAccessLayer.Model.Workflow.WorkflowContext GetContext(Guid userId)
         {
             if (Contexts.ContainsKey(userId))
@@ -20,6 +21,7 @@ namespace AsyncHandlerService
             }
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void WriteLog(string text)
         {
             using (System.IO.StreamWriter sw = new System.IO.StreamWriter("c://CissaFiles//AsyncHandlerService.log", true))
@@ -27,6 +29,7 @@ namespace AsyncHandlerService
                 sw.WriteLine(text);
             }
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public static void WriteLog(Exception ex)
         {
             using (System.IO.StreamWriter sw = new System.IO.StreamWriter("c://CissaFiles//AsyncHandlerService.log", true))

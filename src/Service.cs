@@ -24,7 +24,8 @@ namespace AsyncHandlerService
 
         public string CreatePostOrder(Guid userId, Guid appId, DateTime dateFrom, DateTime dateTo, DateTime date, Guid accountId, string regNo, string orgCode)
         {
-            GlobalDictionaries.Apps.Add(appId);
+            lock (GlobalDictionaries.Apps)
+                GlobalDictionaries.Apps.Add(appId);
             try
             {
                 var context = GlobalDictionaries.GetContext(userId);
@@ -38,11 +39,14 @@ namespace AsyncHandlerService
                 order["Date"] = date;
                 order["Account"] = accountId;
                 order["No"] = orgCode + regNo;
-                context["Application"] = app;
-                context.CurrentDocument = order;
-                context["DateFrom"] = dateFrom;
-                context["DateTo"] = dateTo;
-                Execute2(context);
+                lock (context)
+                {
+                    context["Application"] = app;
+                    context.CurrentDocument = order;
+                    context["DateFrom"] = dateFrom;
+                    context["DateTo"] = dateTo;
+                    Execute2(context);
+                }
             }
             catch (Exception ex)
             {
@@ -50,7 +54,8 @@ namespace AsyncHandlerService
             }
             finally
             {
-                GlobalDictionaries.Apps.Remove(appId);
+                lock (GlobalDictionaries.Apps)
+                    GlobalDictionaries.Apps.Remove(appId);
             }
             System.Threading.Thread.Sleep(Int32.Parse(System.Configuration.ConfigurationManager.AppSettings["Delay"]));
             return "";
@@ -311,7 +316,8 @@ namespace AsyncHandlerService
         public bool IsInHandling(Guid appId)
         {
             Thread.Sleep(Int32.Parse(System.Configuration.ConfigurationManager.AppSettings["Delay"]));
-            return GlobalDictionaries.Apps.Any(x => x == appId);
+            lock (GlobalDictionaries.Apps)
+                return GlobalDictionaries.Apps.Any(x => x == appId);
         }
 
         public void TestMethod(string msg)

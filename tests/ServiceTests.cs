@@ -137,6 +137,26 @@ namespace AsyncHandlerService.Tests
         }
 
         [Fact]
+        public void ConcurrentCallsOfOneUserEachSaveTheirOrder()
+        {
+            for (var round = 0; round < 10; round++)
+            {
+                var userId = Guid.NewGuid();
+                var apps = new[] { AddApplication(new DateTime(2026, 4, 1), OtherPaymentType), AddApplication(new DateTime(2026, 4, 1), OtherPaymentType),
+                    Guid.NewGuid(), Guid.NewGuid() };
+                var barrier = new System.Threading.Barrier(apps.Length);
+                var calls = apps.Select(appId => System.Threading.Tasks.Task.Factory.StartNew(() =>
+                {
+                    barrier.SignalAndWait();
+                    return new Service().CreatePostOrder(userId, appId, new DateTime(2026, 4, 1), new DateTime(2026, 5, 31), new DateTime(2026, 4, 10), Guid.Empty, "0042", "ORG-");
+                }, System.Threading.Tasks.TaskCreationOptions.LongRunning)).ToList();
+                Assert.All(calls, call => Assert.Equal("", call.Result));
+                Assert.Single(Orders(apps[0]));
+                Assert.Single(Orders(apps[1]));
+            }
+        }
+
+        [Fact]
         public void ErrorsAreLoggedAndSaveNoOrder()
         {
             var length = LogLength();
