@@ -75,8 +75,7 @@ namespace AsyncHandlerService
             CreateAppPayments(context, app, orderDateFrom, orderDateTo, exsistsAppPayments);
             CreateOrderPayments(context, app, order, date, orderDateFrom, orderDateTo, exsistsAppPayments);
             context.Documents.Save(order);
-            var gt = new Guid("{5CD9E88D-671E-4A44-AD92-9F74DA3B47F7}");
-            context.Documents.SetDocState(order, gt);
+            context.Documents.SetDocState(order, new Guid("{5CD9E88D-671E-4A44-AD92-9F74DA3B47F7}"));
             context.CurrentDocument = order;
         }
 
@@ -130,7 +129,7 @@ namespace AsyncHandlerService
                 {
                     var date = new DateTime(yTo, mTo, 1).AddMonths(1).AddDays(-1);
                     appPayment["Amount"] = dateTo < date
-                                               ? Math.Round((decimal) (amount*dateTo.Day/DateTime.DaysInMonth(yTo, mTo)),
+                                               ? Math.Round(amount*dateTo.Day/DateTime.DaysInMonth(yTo, mTo),
                                                             2)
                                                : Math.Round(amount, 2);
                 }
